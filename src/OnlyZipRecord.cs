@@ -1,0 +1,12 @@
+namespace KinectDepthRecordSystem
+{
+    /// <summary>
+    /// Holds no state or behaviour.
+    /// </summary>
+    class OnlyZipRecord
+    {
+        public OnlyZipRecord()
+        {
+        }
+    }
+}
