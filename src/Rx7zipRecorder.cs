@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Concurrency;
 using System.IO;
+using SharpCompress.Writers;
 
 namespace KinectDepthRecordSystem
 {
@@ -48,9 +49,9 @@ namespace KinectDepthRecordSystem
 
                         using (FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write))
                         {
-                            using (var writer = SharpCompress.Writer.WriterFactory.Open(stream,
-                                SharpCompress.Common.ArchiveType.Rar,
-                                SharpCompress.Common.CompressionType.LZMA))
+                            using (var writer = SharpCompress.Writers.WriterFactory.Open(stream,
+                                SharpCompress.Common.ArchiveType.Zip,
+                                new SharpCompress.Writers.WriterOptions(SharpCompress.Common.CompressionType.LZMA)))
                                 {
                                     writer.Write("0", depthstream);
                                 }
