@@ -58,7 +58,7 @@ namespace KinectDepthRecordSystem
             }
             
             ZipFile zipFile = new ZipFile();
-            byte[] tFrames = new byte[timelineFrames.Length];
+            byte[] tFrames = new byte[timelineFrames.Length * 2];
             // The char array is pinned so its address stays fixed while it is copied.
             GCHandle handle = GCHandle.Alloc(diffFrames, GCHandleType.Pinned);
             Marshal.Copy(handle.AddrOfPinnedObject(), tFrames, 0, tFrames.Length);
