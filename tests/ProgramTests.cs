@@ -48,6 +48,7 @@ namespace KinectDepthRecordSystem.Tests
             var output = new StringBuilder();
             var process = Start("", output);
             Assert.True(process.WaitForExit(60000));
+            // Without a timeout, the wait also lets the output reader finish.
             process.WaitForExit();
             Assert.Contains("Please set config file path.", Text(output));
         }
