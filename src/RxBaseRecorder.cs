@@ -74,6 +74,13 @@ namespace KinectDepthRecordSystem
                     logger.Info("Send Finish");
                     // 一連の送信作業が正常に完了したもののみ削除
                     if (_config.IsRemoveSendedFile) File.Delete(path);
+                },
+                e =>
+                {
+                    // A failed save ends the stream, so recording starts over with new slices.
+                    logger.Error("Save Faild");
+                    logger.Error(e);
+                    StartRecroding();
                 });
         }
 

@@ -91,6 +91,32 @@ namespace KinectDepthRecordSystem.Tests
         }
 
         [Fact]
+        public void FailedSaveIsLoggedAndRecordingGoesOn()
+        {
+            using (var dir = new TempDir())
+            {
+                var log = TestSupport.CaptureLog();
+                // Files in place of this hour's folder make the saves fail until they are removed.
+                var blockers = new[] { DateTime.Now, DateTime.Now.AddMinutes(1) }
+                    .Select(time => Path.Combine(dir.Path, time.ToString("yyyy'-'MM'-'dd'-'HH"))).Distinct().ToArray();
+                foreach (var blocker in blockers) File.WriteAllText(blocker, "");
+                TestSupport.PlayFrames(dir.Path, 120);
+                int seen = 0;
+                var manager = new RxKinectManager();
+                manager.DepthFrameStream.Subscribe(_ => Interlocked.Increment(ref seen));
+                new RxSimpleRecorder(manager, TestSupport.ReadSettings(dir.Path, TestSupport.Settings(dir.Path))).StartRecroding();
+
+                TestSupport.WaitUntil(() => log.Contains("Save Faild"));
+                foreach (var blocker in blockers) File.Delete(blocker);
+
+                TestSupport.WaitUntil(() => seen == 120);
+                Thread.Sleep(2000);
+
+                Assert.NotEmpty(TestSupport.Archives(dir.Path));
+            }
+        }
+
+        [Fact]
         public void Rx7zipRecorderWritesTheSliceAsOneLzmaEntry()
         {
             using (var dir = new TempDir())
