@@ -52,10 +52,9 @@ namespace KinectDepthRecordSystem
             for (int i = 0; i < timelineFrames.Length-1; i++)
             {
                 int sub = timelineFrames[i] - timelineFrames[i + 1];
-                // Only the upper bound is tested, so any negative difference takes the short path
-                // and writes its low bitSize bits with a sign bit; with bitSize 3 a difference of
-                // 8 or more writes the raw value.
-                if (sub >= (1 << bitSize))
+                // A difference whose magnitude fits in bitSize bits takes the short path with a
+                // sign bit; with bitSize 3 a difference of 8 or more either way writes the raw value.
+                if (Math.Abs(sub) >= (1 << bitSize))
                 {
                     bs.Write(false);
                     bs.Write(timelineFrames[i+1], 15);
@@ -102,7 +101,7 @@ namespace KinectDepthRecordSystem
             System.Console.WriteLine(sw.Elapsed +"ms");
 
             // ファイル名
-            String filename = System.DateTime.UtcNow.ToString("hh'-'mm'-'ss");
+            String filename = System.DateTime.UtcNow.ToString("HH'-'mm'-'ss'-'fff");
 
             var dir = System.Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
 

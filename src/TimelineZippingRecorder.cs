@@ -29,7 +29,7 @@ namespace KinectDepthRecordSystem
         }
         override public int save()
         {
-            String utime = DateTime.UtcNow.ToString("hh'-'mm'-'ss");
+            String utime = DateTime.UtcNow.ToString("HH'-'mm'-'ss'-'fff");
             string fname = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
             int[] log2Counter = new int[16];
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Ionic.Zip;
 using Xunit;
 
@@ -9,10 +10,10 @@ namespace KinectDepthRecordSystem.Tests
     public class TimelineRecorderTests
     {
         /// <summary>
-        /// Runs the action and returns the "timelineframe" entry of the archive it adds to the
-        /// Pictures folder; the archive, and the folder where the test made it, are removed.
+        /// Runs the action and returns the "timelineframe" entries of the count archives it adds to
+        /// the Pictures folder; the archives, and the folder where the test made it, are removed.
         /// </summary>
-        static byte[] NewTimelineEntry(Action action)
+        static byte[][] NewTimelineEntries(Action action, int count = 1)
         {
             string pictures = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
             bool made = !Directory.Exists(pictures);
@@ -21,20 +22,24 @@ namespace KinectDepthRecordSystem.Tests
             try
             {
                 action();
-                byte[] entry = null;
+                byte[][] entries = null;
                 TestSupport.WaitUntil(() =>
                 {
                     var added = Directory.GetFiles(pictures, "timeline-*.zip").Except(before).ToArray();
-                    if (added.Length == 0) return false;
-                    using (var zip = ZipFile.Read(Assert.Single(added)))
-                    using (var data = new MemoryStream())
+                    if (added.Length < count) return false;
+                    entries = added.Select(path =>
                     {
-                        zip["timelineframe"].Extract(data);
-                        entry = data.ToArray();
-                    }
+                        using (var zip = ZipFile.Read(path))
+                        using (var data = new MemoryStream())
+                        {
+                            zip["timelineframe"].Extract(data);
+                            return data.ToArray();
+                        }
+                    }).ToArray();
                     return true;
                 });
-                return entry;
+                Assert.Equal(count, entries.Length);
+                return entries;
             }
             finally
             {
@@ -50,7 +55,7 @@ namespace KinectDepthRecordSystem.Tests
             {
                 TestSupport.PlayFrames(dir.Path, 15);
 
-                var entry = NewTimelineEntry(() => new KinectRecording());
+                var entry = NewTimelineEntries(() => new KinectRecording())[0];
 
                 // Cleared flag and the first value 0 as 15 inverted bits, then a set flag and the
                 // difference -1 (frame 0 to frame 1 of pixel 0): cleared sign, 1 as 3 inverted bits.
@@ -58,6 +63,25 @@ namespace KinectDepthRecordSystem.Tests
                 Assert.Equal(0xFF, entry[1]);
                 Assert.Equal(0x19, entry[2] & 0x1F);
             }
+        }
+
+        [Fact]
+        public void BitLevelRecorderWritesLargeFallsRawAndKeepsEverySave()
+        {
+            var recorder = new BitLevelRecorder(2, 1, 1);
+
+            var entries = NewTimelineEntries(() =>
+            {
+                recorder.addFrame(new ushort[] { 0 });
+                recorder.addFrame(new ushort[] { 20 });
+                Thread.Sleep(20);
+                recorder.addFrame(new ushort[] { 0 });
+                recorder.addFrame(new ushort[] { 20 });
+            }, 2);
+
+            // A cleared flag and the raw 0 as 15 inverted bits, then for the difference -20 a
+            // cleared flag and the raw 20.
+            Assert.All(entries, entry => Assert.Equal(new byte[] { 0xFE, 0xFF, 0xD6, 0xFF }, entry));
         }
 
         [Fact]
@@ -80,10 +104,17 @@ namespace KinectDepthRecordSystem.Tests
             var recorder = new TimelineZippingRecorder(2, 2, 1);
             recorder.addFrame(new ushort[] { 10, 20 });
 
-            var entry = NewTimelineEntry(() => recorder.addFrame(new ushort[] { 13, 25 }));
+            // Two saves a moment apart keep an archive each.
+            var entries = NewTimelineEntries(() =>
+            {
+                recorder.addFrame(new ushort[] { 13, 25 });
+                Thread.Sleep(20);
+                recorder.addFrame(new ushort[] { 10, 20 });
+                recorder.addFrame(new ushort[] { 13, 25 });
+            }, 2);
 
             // Pixel by pixel in time order: 10 13 20 25, stored as 10 and each value minus the next.
-            Assert.Equal(new ushort[] { 10, unchecked((ushort)-3), unchecked((ushort)-7), unchecked((ushort)-5) }, TestSupport.Values(entry));
+            Assert.All(entries, entry => Assert.Equal(new ushort[] { 10, unchecked((ushort)-3), unchecked((ushort)-7), unchecked((ushort)-5) }, TestSupport.Values(entry)));
         }
     }
 }
