@@ -49,7 +49,7 @@ namespace KinectDepthRecordSystem
                 // keeps a running sum of the last 60 values; the first 60 sums are skipped, so the
                 // logged average covers a full minute.
                 gcMemory
-                    .Zip(gcMemory.Skip(60).StartWith(Enumerable.Repeat(0.0, 60)), (l, r) => Tuple.Create(r, l))
+                    .Zip(gcMemory.StartWith(Enumerable.Repeat(0.0, 60)), (l, r) => Tuple.Create(r, l))
                     .Scan(0.0, (ago, next) => ago - next.Item1 + next.Item2)
                     .Skip(60)
                     .Zip(gcMemory, (l, r) => Tuple.Create(l, r))
