@@ -119,6 +119,7 @@ namespace KinectDepthRecordSystem
 
             string arcivePath = Path.Combine(dir, "timeline-" + filename + ".zip");
             zip.Save(arcivePath);
+            zip.Dispose();
 
             // サイズ
             FileInfo fi = new FileInfo(arcivePath);

@@ -36,6 +36,7 @@ namespace KinectDepthRecordSystem
         {
             StreamReader sr = new StreamReader(conf_path);
             string source = sr.ReadToEnd();
+            sr.Close();
             JObject config_json = JObject.Parse(source as string);
 
             FPS = (int)config_json["FPS"];

@@ -72,6 +72,7 @@ namespace KinectDepthRecordSystem
                         }
 
                         zip.Save(path);
+                        zip.Dispose();
                         logger.Info("Save Finish");
 
                         return Tuple.Create(directory, filename);

@@ -66,6 +66,7 @@ namespace KinectDepthRecordSystem
             zipFile.AddEntry("timelineframe", tFrames);
             String savepath = Path.Combine(fname, "timeline-" + utime + ".zip");
             zipFile.Save(savepath);
+            zipFile.Dispose();
             FileInfo fInfo = new FileInfo(savepath);
             int fsize = (int)fInfo.Length;
             Console.WriteLine("Size :" + fsize);
