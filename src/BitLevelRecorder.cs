@@ -94,7 +94,7 @@ namespace KinectDepthRecordSystem
             System.Console.WriteLine("log_2() count percent");
             for (int i = 0; i < 16; ++i)
             {
-                System.Console.WriteLine(i + " " + log_2[i] + " " + (double)log_2[i] / (double)timelineFrames.Length * 100);
+                System.Console.WriteLine(i + " " + log_2[i] + " " + (double)log_2[i] / timelineFrames.Length * 100);
             }
 
             sw.Stop();

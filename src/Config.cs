@@ -37,7 +37,7 @@ namespace KinectDepthRecordSystem
             StreamReader sr = new StreamReader(conf_path);
             string source = sr.ReadToEnd();
             sr.Close();
-            JObject config_json = JObject.Parse(source as string);
+            JObject config_json = JObject.Parse(source);
 
             FPS = (int)config_json["FPS"];
             SaveIntervalSecond = (int)config_json["SaveIntervalSecond"];

@@ -50,7 +50,7 @@ namespace KinectDepthRecordSystem
                         // frame.
                         var depthByteBuffer = depthFrameDataList.SelectMany(x => x.Frame).SelectMany(x => BitConverter.GetBytes(x));
                         WriteableBitmap writeableBitmap = new WriteableBitmap(512, 424, 96.0, 96.0, PixelFormats.Bgra32, null);
-                        var arr = new byte[0].Concat(depthByteBuffer).ToArray();
+                        var arr = depthByteBuffer.ToArray();
                         Console.WriteLine("{0} {1}", writeableBitmap.PixelHeight * writeableBitmap.PixelWidth, arr.Length);
                         writeableBitmap.WritePixels(
                             new Int32Rect(0, 0, 512, 424),
