@@ -28,8 +28,8 @@ namespace KinectDepthRecordSystem
                 {
                     // The folder and file names come from the first frame of the pair, at
                     // millisecond precision.
-                    DateTime lastTime = depthFrameDataList[0].Timestamp;
-                    string filenameTime = lastTime.ToString("HH'-'mm'-'ss'-'fff");
+                    DateTime firstTime = depthFrameDataList[0].Timestamp;
+                    string filenameTime = firstTime.ToString("HH'-'mm'-'ss'-'fff");
                     string directory = depthFrameDataList[0].Timestamp.ToString("yyyy'-'MM'-'dd'-'HH");
 
                     Directory.CreateDirectory(Path.Combine(_config.RootDirectory, directory));

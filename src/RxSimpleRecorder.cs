@@ -28,8 +28,8 @@ namespace KinectDepthRecordSystem
 
                     // The name comes from the first frame of the slice, so a slice that spans an
                     // hour boundary is filed under the earlier hour.
-                    DateTime lastTime = depthFrameDataList[0].Timestamp;
-                    string filenameTime = lastTime.ToString("HH'-'mm'-'ss'-'fff");
+                    DateTime firstTime = depthFrameDataList[0].Timestamp;
+                    string filenameTime = firstTime.ToString("HH'-'mm'-'ss'-'fff");
                     string directory = depthFrameDataList[0].Timestamp.ToString("yyyy'-'MM'-'dd'-'HH");
 
                     Directory.CreateDirectory(Path.Combine(_config.RootDirectory, directory));

@@ -30,7 +30,7 @@ namespace KinectDepthRecordSystem
         override public int save()
         {
             String utime = DateTime.UtcNow.ToString("HH'-'mm'-'ss'-'fff");
-            string fname = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+            string dir = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
             int[] log2Counter = new int[16];
 
             char[] diffFrames = new char[timelineFrames.Length];
@@ -64,7 +64,7 @@ namespace KinectDepthRecordSystem
             Marshal.Copy(handle.AddrOfPinnedObject(), tFrames, 0, tFrames.Length);
             handle.Free();
             zipFile.AddEntry("timelineframe", tFrames);
-            String savepath = Path.Combine(fname, "timeline-" + utime + ".zip");
+            String savepath = Path.Combine(dir, "timeline-" + utime + ".zip");
             zipFile.Save(savepath);
             zipFile.Dispose();
             FileInfo fInfo = new FileInfo(savepath);
